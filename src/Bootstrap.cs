@@ -18,11 +18,13 @@ namespace Raltador.Loader
     /// </summary>
     internal sealed class Bootstrap : IDisposable
     {
-        internal const string LauncherUrl = "https://updates.example/Raltador.jar";
+        internal static string LauncherUrl { get { return UpdateServer + "Raltador.jar"; } }
         internal const string JavaFile = "bellsoft-jre21.0.13.1+5-windows-amd64-full.zip";
         internal const string JavaHash = "8109f42fc763bb4b538ab88aaeeafa8aa57c5e6f98143430fb7d360dbb302e7a";
         private const string JavaFolder = "liberica-21.0.13.1-full-x64";
-        private static readonly string JavaMirror = "https://updates.example/java/" + Uri.EscapeDataString(JavaFile);
+        private static string JavaMirror { get { return UpdateServer + "java/" + Uri.EscapeDataString(JavaFile); } }
+        // The update server's base URL, read like JAVA_HOME at the time of use.
+        private static string UpdateServer { get { return Environment.GetEnvironmentVariable("RALTADOR_UPDATE_SERVER") ?? "https://updates.example/"; } }
         internal readonly string Root;
         internal readonly string Launcher;
         private readonly HttpClient http;
