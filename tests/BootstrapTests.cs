@@ -160,14 +160,13 @@ public class BootstrapTests
     [Fact]
     public void UnpackJavaRefusesAnEntryOutsideItsFolder()
     {
-        var folder = Path.Combine(Path.GetTempPath(), "raltador-" + Guid.NewGuid().ToString("N"));
-        var archive = Path.Combine(folder, "java.zip");
-        Directory.CreateDirectory(Path.Combine(folder, "unpack"));
+        using var box = new Sandbox();
+        var archive = Path.Combine(box.Root, "java.zip");
+        Directory.CreateDirectory(Path.Combine(box.Root, "unpack"));
         using (var zip = ZipFile.Open(archive, ZipArchiveMode.Create)) zip.CreateEntry("../outside.txt");
         var unpack = typeof(Bootstrap).GetMethod("UnpackJava", BindingFlags.NonPublic | BindingFlags.Static);
-        var error = Assert.Throws<TargetInvocationException>(() => unpack.Invoke(null, new object[] { archive, Path.Combine(folder, "unpack"), CancellationToken.None }));
+        var error = Assert.Throws<TargetInvocationException>(() => unpack.Invoke(null, new object[] { archive, Path.Combine(box.Root, "unpack"), CancellationToken.None }));
         Assert.IsType<InvalidDataException>(error.InnerException);
-        Assert.False(File.Exists(Path.Combine(folder, "outside.txt")));
-        Directory.Delete(folder, true);
+        Assert.False(File.Exists(Path.Combine(box.Root, "outside.txt")));
     }
 }
