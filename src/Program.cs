@@ -51,8 +51,8 @@ internal static class Program
                 Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
                 "Raltador", "launcher");
             // The bootstrap outlives the window and is disposed after Application.Run returns.
-            using var client = new Bootstrap(local, launcher, true);
-            Application.Run(new LoaderWindow(client, true));
+            using var bootstrap = new Bootstrap(local, launcher, true);
+            Application.Run(new LoaderWindow(bootstrap, true));
         }
         finally { appLock.ReleaseMutex(); }
     }
